@@ -76,6 +76,9 @@ public enum CtiOutcome
     /// one, is treated as offline and retried with back-off.
     /// </summary>
     BadResponse,
+
+    /// <summary>No reply came within the client's timeout.</summary>
+    Timeout,
 }
 
 /// <summary>A user action against a line, recorded so history can say what was done.</summary>

@@ -145,7 +145,7 @@ public sealed class SettingsDialog : ContentDialog
         panel.Children.Add(localIpRow);
 
         var helpLink = new HyperlinkButton { Content = "What do I need to set on the phone?", Padding = new Microsoft.UI.Xaml.Thickness(0) };
-        helpLink.Click += (_, _) => HelpWindow.Show(HelpTopic.AllowedIps);
+        helpLink.Click += (_, _) => HelpWindow.Show(HelpTopic.RemoteControl);
         panel.Children.Add(helpLink);
 
         panel.Children.Add(Heading("Dialling"));

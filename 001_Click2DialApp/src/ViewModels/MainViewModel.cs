@@ -62,16 +62,16 @@ public sealed partial class MainViewModel : ObservableObject
         // call mode actually changed.
         var previous = Mode;
 
-        NeedsAttention = s.Health is PhoneHealth.Unauthorised or PhoneHealth.CertificateChanged;
-        CanUsePhone = s.Health == PhoneHealth.Connected;
+        NeedsAttention = s.Health is PhoneHealth.Refused or PhoneHealth.CertificateProblem;
+        CanUsePhone = s.Health == PhoneHealth.Online;
 
         (HealthText, HealthDetail, HealthBrush) = s.Health switch
         {
-            PhoneHealth.Idle => ("Not set up", "Open Settings to connect your phone.", Res("RalnonoAmberBrush")),
+            PhoneHealth.NotConfigured => ("Not set up", "Open Settings to connect your phone.", Res("RalnonoAmberBrush")),
             PhoneHealth.Connecting => ("Connecting…", phoneAddress, Res("RalnonoTextFaintBrush")),
-            PhoneHealth.Down => ("Phone not responding", $"{phoneAddress}: still trying", Res("RalnonoRedBrush")),
-            PhoneHealth.Unauthorised => ("Phone refused the connection", "Check the password and the phone's Remote Control settings. Updates are paused.", Res("RalnonoRedBrush")),
-            PhoneHealth.CertificateChanged => ("Phone certificate changed", "The phone's HTTPS certificate isn't the one you trusted. Check Settings.", Res("RalnonoRedBrush")),
+            PhoneHealth.Offline => ("Phone not responding", $"{phoneAddress}: still trying", Res("RalnonoRedBrush")),
+            PhoneHealth.Refused => ("Phone refused the connection", "Check the password and the phone's Remote Control settings. Updates are paused.", Res("RalnonoRedBrush")),
+            PhoneHealth.CertificateProblem => ("Phone certificate changed", "The phone's HTTPS certificate isn't the one you trusted. Check Settings.", Res("RalnonoRedBrush")),
             _ when s.Ringing is not null => ("Incoming call", phoneAddress, Res("RalnonoCyanBrush")),
             _ when s.Current?.Activity == LineActivity.OnHold => ("Call on hold", phoneAddress, Res("RalnonoAmberBrush")),
             _ when s.InCall => ("In a call", phoneAddress, Res("RalnonoGreenBrush")),
@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject
         Lines.Clear();
         // Lines in an unknown activity are not listed, so HasActiveLines counts only lines with a
         // known state.
-        foreach (var l in s.Lines.Where(l => l.Activity != LineActivity.Unknown))
+        foreach (var l in s.Lines.Where(l => l.Activity != LineActivity.Other))
         {
             var (state, brush) = l.Activity switch
             {

@@ -6,7 +6,7 @@ namespace Click2Dial.Core.Tests;
 public class PhoneMonitorTests
 {
     private static Task<PhoneSnapshot> Health(PhoneMonitor monitor, PhoneHealth health) =>
-        TestPhone.WaitFor(() => Task.FromResult(monitor.Latest), s => s.Health == health);
+        TestPhone.WaitFor(() => Task.FromResult(monitor.Latest), s => s.Health == health, seconds: 3);
 
     [Fact]
     public async Task Publishes_connecting_then_online_and_a_new_call_after_refresh()
@@ -24,7 +24,8 @@ public class PhoneMonitorTests
 
         Assert.True((await monitor.Client!.MakeCallAsync("0123")).Ok);
         monitor.RefreshNow();
-        var calling = await TestPhone.WaitFor(() => Task.FromResult(monitor.Latest), s => s.InCall);
+        // Well inside the slow poll interval, so only the refresh can bring the call.
+        var calling = await TestPhone.WaitFor(() => Task.FromResult(monitor.Latest), s => s.InCall, seconds: 2);
         Assert.Equal("0123", calling.Current!.RemoteNumber);
 
         await monitor.StartAsync(null);

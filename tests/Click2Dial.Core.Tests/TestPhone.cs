@@ -48,10 +48,10 @@ public sealed class TestPhone : IAsyncDisposable
         return port;
     }
 
-    /// <summary>Polls until the condition holds, failing after five seconds.</summary>
-    public static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> condition)
+    /// <summary>Polls until the condition holds, failing after the given seconds.</summary>
+    public static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> condition, int seconds = 5)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(5); ; await Task.Delay(50))
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(50))
         {
             var value = await read();
             if (condition(value)) return value;

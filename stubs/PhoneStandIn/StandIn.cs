@@ -48,7 +48,7 @@ public static class StandIn
         app.MapGet("/cgi-bin/{function}", (string function, HttpRequest request) =>
         {
             if (request.Query["passcode"] != password)
-                return Error("unauthorized");
+                return Envelope(new Reply(false, "unauthorized"));
             var reply = function switch
             {
                 "api-get_phone_status" => phone.Status(),
@@ -59,15 +59,11 @@ public static class StandIn
                 "api-send_key" => phone.SendKeys(request.Query["keys"].ToString().Split(':', StringSplitOptions.RemoveEmptyEntries)),
                 _ => new Reply(false, "unknown function"),
             };
-            return reply.Ok ? Results.Json(new { response = "success", body = reply.Body }) : Error(reply.Body);
+            return Envelope(reply);
         });
 
         // The stand-in's own control, not part of the phone's API: a call comes in.
-        app.MapGet("/stub/ring", (string number, string? name) =>
-        {
-            var reply = phone.Ring(number, name ?? "");
-            return reply.Ok ? Results.Json(new { response = "success", body = reply.Body }) : Error(reply.Body);
-        });
+        app.MapGet("/stub/ring", (string number, string? name) => Envelope(phone.Ring(number, name ?? "")));
 
         app.Lifetime.ApplicationStarted.Register(() =>
         {
@@ -78,7 +74,9 @@ public static class StandIn
         return app;
     }
 
-    private static IResult Error(object body) => Results.Json(new { response = "error", body });
+    /// <summary>The phone's JSON envelope: {"response":"success"|"error","body":…}.</summary>
+    private static IResult Envelope(Reply reply) =>
+        Results.Json(new { response = reply.Ok ? "success" : "error", body = reply.Body });
 
     private static IEnumerable<Account> Accounts(string list, bool registered) =>
         list.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

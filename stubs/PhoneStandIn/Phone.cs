@@ -123,9 +123,9 @@ public sealed class Phone(int lineCount, IEnumerable<Account> accounts)
                     Set(live, "idle");
                     _transferring = null;
                 }
-                else if (key is "STAR" or "#" || key.Length == 1 && char.IsAsciiDigit(key[0]))
+                else if (key is "STAR" or "SHARP" || key.Length == 1 && char.IsAsciiDigit(key[0]))
                 {
-                    var digit = key == "STAR" ? "*" : key;
+                    var digit = key switch { "STAR" => "*", "SHARP" => "#", _ => key };
                     if (_transferring == live) _transferTarget += digit;
                     else Console.WriteLine($"Line {live.Number}: tone {digit}");
                 }

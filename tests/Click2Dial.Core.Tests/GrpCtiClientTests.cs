@@ -86,7 +86,7 @@ public class GrpCtiClientTests
 
         await Connected(client, "0123");
         Assert.True((await client.SendDtmfAsync("12*#")).Ok);
-        Assert.True((await client.TransferAsync("205")).Ok);
+        Assert.True((await client.TransferAsync("205#")).Ok);
         await LineIs(client, 1, LineActivity.Idle);
     }
 

@@ -165,7 +165,7 @@ public sealed class GrpCtiClient : IDisposable
     {
         >= '0' and <= '9' => c.ToString(),
         '*' => "STAR",
-        '#' => "#",
+        '#' => "SHARP",
         _ => throw new ArgumentException($"'{c}' isn't a keypad key", nameof(c)),
     };
 

@@ -264,20 +264,9 @@ public sealed class MainWindow : Window
 
     private async Task PlaceCallAsync(string number, string source)
     {
-        if (AppState.Monitor.Client is not { } client)
-        {
-            Say(NotSetUp);
+        if (!await ActAsync(c => c.MakeCallAsync(number)))
             return;
-        }
 
-        var result = await client.MakeCallAsync(number);
-        if (!result.Ok)
-        {
-            Say(result.Detail);
-            return;
-        }
-
-        Say("");
         var settings = AppState.Settings;
         settings.AddRecent(number, source);
         try
@@ -289,7 +278,6 @@ public sealed class MainWindow : Window
             AppLog.Error("main", "couldn't save the recent calls", ex);
         }
         ShowRecent();
-        AppState.Monitor.RefreshNow();
     }
 
     private Button ActionButton(string label, Func<GrpCtiClient, Task<CtiResult>> action)
@@ -299,17 +287,19 @@ public sealed class MainWindow : Window
         return button;
     }
 
-    private async Task ActAsync(Func<GrpCtiClient, Task<CtiResult>> action)
+    /// <summary>Runs an action on the phone, shows its outcome and asks for fresh status; true when the phone did it.</summary>
+    private async Task<bool> ActAsync(Func<GrpCtiClient, Task<CtiResult>> action)
     {
         if (AppState.Monitor.Client is not { } client)
         {
             Say(NotSetUp);
-            return;
+            return false;
         }
 
         var result = await action(client);
         Say(result.Ok ? "" : result.Detail);
         AppState.Monitor.RefreshNow();
+        return result.Ok;
     }
 
     private async void OpenSettings()

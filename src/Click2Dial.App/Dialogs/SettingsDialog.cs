@@ -5,6 +5,7 @@ using Click2Dial.Core.Settings;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 
 namespace Click2Dial.App.Dialogs;
 
@@ -90,7 +91,7 @@ public sealed class SettingsDialog : ContentDialog
         Content = new ScrollViewer
         {
             MaxHeight = 620,
-            Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 12, 0),
+            Padding = new Thickness(0, 0, 12, 0),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = Build(),
         };
@@ -109,7 +110,7 @@ public sealed class SettingsDialog : ContentDialog
         panel.Children.Add(_username);
         panel.Children.Add(_password);
 
-        var testRow = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10 };
+        var testRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         testRow.Children.Add(_testButton);
         testRow.Children.Add(_testRing);
         panel.Children.Add(testRow);
@@ -131,9 +132,9 @@ public sealed class SettingsDialog : ContentDialog
 
         var localIpRow = new StackPanel { Spacing = 4 };
         localIpRow.Children.Add(Caption("This PC's IP address. Put it in the phone's Action URI Allowed IP List:"));
-        var ipCopy = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
+        var ipCopy = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         ipCopy.Children.Add(_localIp);
-        var copy = new HyperlinkButton { Content = "Copy", Padding = new Microsoft.UI.Xaml.Thickness(4, 0, 4, 0) };
+        var copy = new HyperlinkButton { Content = "Copy", Padding = new Thickness(4, 0, 4, 0) };
         copy.Click += (_, _) =>
         {
             var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
@@ -144,7 +145,7 @@ public sealed class SettingsDialog : ContentDialog
         localIpRow.Children.Add(ipCopy);
         panel.Children.Add(localIpRow);
 
-        var helpLink = new HyperlinkButton { Content = "What do I need to set on the phone?", Padding = new Microsoft.UI.Xaml.Thickness(0) };
+        var helpLink = new HyperlinkButton { Content = "What do I need to set on the phone?", Padding = new Thickness(0) };
         helpLink.Click += (_, _) => HelpWindow.Show(HelpTopic.RemoteControl);
         panel.Children.Add(helpLink);
 
@@ -233,12 +234,12 @@ public sealed class SettingsDialog : ContentDialog
     {
         var row = new StackPanel { Spacing = 2 };
 
-        var line = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
+        var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         line.Children.Add(new FontIcon
         {
             Glyph = step.Passed ? "\uE73E" : "\uE711",
             FontSize = 14,
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources[
+            Foreground = (Brush)Application.Current.Resources[
                 step.Passed ? "RalnonoGreenBrush" : "RalnonoRedBrush"],
         });
         line.Children.Add(new TextBlock { Text = step.Title, FontWeight = FontWeights.SemiBold });
@@ -246,13 +247,13 @@ public sealed class SettingsDialog : ContentDialog
 
         if (step.Detail.Length > 0)
         {
-            row.Children.Add(Caption(step.Detail, new Microsoft.UI.Xaml.Thickness(22, 0, 0, 0)));
+            row.Children.Add(Caption(step.Detail, new Thickness(22, 0, 0, 0)));
         }
 
         // A help link appears only for failed steps that name a help topic.
         if (!step.Passed && step.Help is not HelpTopic.None)
         {
-            var link = new HyperlinkButton { Content = "How to fix this", Padding = new Microsoft.UI.Xaml.Thickness(0), Margin = new Microsoft.UI.Xaml.Thickness(22, 0, 0, 0) };
+            var link = new HyperlinkButton { Content = "How to fix this", Padding = new Thickness(0), Margin = new Thickness(22, 0, 0, 0) };
             link.Click += (_, _) => HelpWindow.Show(step.Help);
             row.Children.Add(link);
         }
@@ -318,16 +319,16 @@ public sealed class SettingsDialog : ContentDialog
         {
             Text = text.ToUpperInvariant(),
             Style = (Style)Application.Current.Resources["RalnonoEyebrowStyle"],
-            Margin = new Microsoft.UI.Xaml.Thickness(0, 10, 0, 0),
+            Margin = new Thickness(0, 10, 0, 0),
         };
 
-    private static TextBlock Caption(string text, Microsoft.UI.Xaml.Thickness? margin = null) =>
+    private static TextBlock Caption(string text, Thickness? margin = null) =>
         new()
         {
             Text = text,
             Style = (Style)Application.Current.Resources["RalnonoCaptionStyle"],
             FontSize = 13,
-            Margin = margin ?? new Microsoft.UI.Xaml.Thickness(0),
+            Margin = margin ?? new Thickness(0),
         };
 
     /// <summary>

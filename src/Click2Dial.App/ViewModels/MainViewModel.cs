@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Click2Dial.Core.Dialing;
 using Click2Dial.Core.Phone;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.UI.Xaml;
@@ -100,8 +101,7 @@ public sealed partial class MainViewModel : ObservableObject
                 LineActivity.Failed => ("Call failed", Res("RalnonoRedBrush")),
                 _ => (l.State, Res("RalnonoTextMutedBrush")),
             };
-            var remote = l.RemoteDisplay.Length > 0 ? l.RemoteDisplay : "";
-            Lines.Add(new($"Line {l.Line} · {state}", remote, brush));
+            Lines.Add(new($"Line {l.Line} · {state}", l.RemoteDisplay, brush));
         }
         HasActiveLines = Lines.Count > 0;
 
@@ -120,6 +120,6 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>The current number normalised by the dial plan, null if it's unusable.</summary>
-    public string? CleanNumber(Core.Dialing.DialPlan plan)
-        => Core.Dialing.PhoneNumber.TryNormalise(Number, plan, out var clean) ? clean : null;
+    public string? CleanNumber(DialPlan plan)
+        => PhoneNumber.TryNormalise(Number, plan, out var clean) ? clean : null;
 }
